@@ -32,7 +32,7 @@ public class customuiscript : MonoBehaviour
         BleTest.firstvalretrieved += onfirstvalretrieved;
         if (PlayerPrefs.HasKey("lastconnecteddeviceid"))
         {
-            canautoconnect = false;
+            canautoconnect = true;
         }
     }
 

@@ -91,6 +91,19 @@ public class jobtests
     }
 
     [Fact]
+    public void rememberedsensorconnectsatstart()
+    {
+        PlayerPrefs.DeleteAll();
+        PlayerPrefs.SetString("lastconnecteddeviceid", "cadence01");
+        using (scene thescene = new scene())
+        {
+            thescene.wait(3);
+            Assert.Contains("  connected\n", thescene.screen());
+            Assert.Contains("cumulative crank rev: 1.000", thescene.screen());
+        }
+    }
+
+    [Fact]
     public void resumehidesthesensorcanvas()
     {
         using (scene thescene = start())
