@@ -1,5 +1,4 @@
-// The start, a stand-in for Unity's part and no more: it builds the scene's objects, wires the scripts'
-// fields as the inspector would, runs their frames, turns typed lines into clicks and prints the screen.
+// The start: Unity's part for the scripts, and no more.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -39,6 +38,10 @@ public class scene : IDisposable
         ui.connectedtext.SetActive(false);
         ui.pleaseswitchsensormodetext = label(canvas, "please switch the sensor to cadence mode").gameObject;
         ui.pleaseswitchsensormodetext.SetActive(false);
+        infoboxscript infobox = child(canvas, "info box").AddComponent<infoboxscript>();
+        infobox.text1 = label(infobox.gameObject, "");
+        infobox.text2 = label(infobox.gameObject, "");
+        behaviours.Add(infobox);
         disconnectedsound = ui.disconnectedsound = new GameObject("disconnected sound").AddComponent<AudioSource>();
         // The prefab stays out of the scene.
         ui.devicenamebtn = button(null, "", null);
@@ -77,9 +80,7 @@ public class scene : IDisposable
         }
     }
 
-    /// <summary>
-    /// Start runs before the first frame; Time.deltaTime is the real length of the frame.
-    /// </summary>
+    // Start runs before the first frame; Time.deltaTime is the real length of the frame.
     public void frame()
     {
         if (!frameclock.IsRunning)
@@ -111,9 +112,7 @@ public class scene : IDisposable
         return Enumerable.Range(0, parent.childCount).SelectMany(i1 => visible(parent.GetChild(i1), depth + 1)).Prepend((parent, depth));
     }
 
-    /// <summary>
-    /// Clicks the visible, interactable button with that label and runs one frame; false if there is none.
-    /// </summary>
+    // Clicks the visible, interactable button with that label and runs one frame; false if none.
     public bool click(string text)
     {
         Button thebutton = visible(canvas.transform, 0).Select(v => v.Item1.GetComponent<Button>())
@@ -123,10 +122,7 @@ public class scene : IDisposable
         return thebutton != null;
     }
 
-    /// <summary>
-    /// Each visible object, indented by depth, with its text, and [disabled] on a button that is not
-    /// interactable.
-    /// </summary>
+    // Each visible object, indented by depth, with its text.
     public string screen()
     {
         StringBuilder lines = new StringBuilder();

@@ -130,6 +130,7 @@ public class handlepluginscript : MonoBehaviour
                 BleApi.SubscribeCharacteristic(selecteddeviceid, cscserviceuuid, cscmeasurementuuid, false);
                 issubscribed = true;
                 firstvalsent = false;
+                infoboxscript.minstance.Log("subscribed to " + selecteddeviceid);
             }
         }
 
@@ -160,6 +161,7 @@ public class handlepluginscript : MonoBehaviour
         if (error.msg != "Ok")
         {
             issubscribed = false;
+            infoboxscript.minstance.Log(error.msg);
         }
     }
 

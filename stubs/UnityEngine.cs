@@ -17,9 +17,24 @@ namespace UnityEngine
             ((GameObject)theobject).transform.SetParent(null, false);
         }
 
+        /// <summary>
+        /// Copies a GameObject with its children; each copy gets fresh components of the same types, so
+        /// no click listener is shared.
+        /// </summary>
         public static T Instantiate<T>(T original) where T : Object
         {
-            return (T)(Object)((GameObject)(Object)original).copy();
+            GameObject source = original as GameObject;
+            GameObject thecopy = new GameObject(source.name);
+            thecopy.activeSelf = source.activeSelf;
+            foreach (Component thecomponent in source.components.Skip(1))
+            {
+                thecopy.addcomponent(thecomponent.GetType());
+            }
+            for (int i1 = 0; i1 < source.transform.childCount; i1++)
+            {
+                Instantiate(source.transform.GetChild(i1).gameObject).transform.SetParent(thecopy.transform, false);
+            }
+            return thecopy as T;
         }
     }
 
@@ -27,7 +42,7 @@ namespace UnityEngine
     {
         public Transform transform;
         public bool activeSelf = true;
-        private List<Component> components = new List<Component>();
+        internal List<Component> components = new List<Component>();
 
         public GameObject(string thename)
         {
@@ -45,7 +60,7 @@ namespace UnityEngine
             return (T)addcomponent(typeof(T));
         }
 
-        private Component addcomponent(Type thetype)
+        internal Component addcomponent(Type thetype)
         {
             Component thecomponent = (Component)Activator.CreateInstance(thetype);
             thecomponent.gameObject = this;
@@ -56,25 +71,6 @@ namespace UnityEngine
         public T GetComponent<T>()
         {
             return components.OfType<T>().FirstOrDefault();
-        }
-
-        /// <summary>
-        /// Copies the object with its children; each copy gets fresh components of the same types, so
-        /// no click listener is shared.
-        /// </summary>
-        internal GameObject copy()
-        {
-            GameObject thecopy = new GameObject(name);
-            thecopy.activeSelf = activeSelf;
-            foreach (Component thecomponent in components.Skip(1))
-            {
-                thecopy.addcomponent(thecomponent.GetType());
-            }
-            for (int i1 = 0; i1 < transform.childCount; i1++)
-            {
-                transform.GetChild(i1).gameObject.copy().transform.SetParent(thecopy.transform, false);
-            }
-            return thecopy;
         }
     }
 

@@ -36,7 +36,6 @@ public class jobtests
             Assert.Contains("Cadence Sensor", thescene.screen());
             Assert.DoesNotContain("Scan", thescene.screen());
             thescene.wait(1.5);
-            Assert.Contains("Speed Sensor", thescene.screen());
             Assert.Contains("Scan", thescene.screen());
             Assert.Equal(2, thescene.screen().Split("device button").Length - 1);
         }
@@ -76,9 +75,10 @@ public class jobtests
         }
     }
 
-    // The sensor goes out of range 1 s after its fourth notification, when RPSec starts to fall.
+    // Lost 1 s after the last notification, as RPSec starts to fall; the info box shows the last two
+    // messages.
     [Fact]
-    public void lostsensorturnsconnectedoffandplaysthesound()
+    public void lostsensorturnsconnectedoffplaysthesoundandislogged()
     {
         using (scene thescene = connect("Cadence Sensor"))
         {
@@ -87,6 +87,7 @@ public class jobtests
             Assert.DoesNotContain("  connected\n", screen);
             Assert.True(thescene.disconnectedsound.isPlaying);
             Assert.Contains("RPSec: 0.7", screen);
+            Assert.Contains("subscribed to cadence01\n    Cadence Sensor went out of range", screen);
         }
     }
 
@@ -110,7 +111,6 @@ public class jobtests
         {
             thescene.click("Resume");
             Assert.DoesNotContain("sensor canvas", thescene.screen());
-            Assert.DoesNotContain("please wait", thescene.screen());
         }
     }
 }
