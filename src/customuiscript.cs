@@ -144,7 +144,8 @@ public class customuiscript : MonoBehaviour
         }
 
 
-        if (!autoconnecting && canautoconnect && !pluginscript.isscanningsomething() && !pluginscript.isscanningcharacteristics() && !pluginscript.getisscanningservices() && !pluginscript.getissubscribed())
+        // A finished scan gets its final refresh first.
+        if (!autoconnecting && canautoconnect && !scanpressed && !pluginscript.isscanningsomething() && !pluginscript.isscanningcharacteristics() && !pluginscript.getisscanningservices() && !pluginscript.getissubscribed())
         {
             scanbtnpressed();
         }

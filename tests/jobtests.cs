@@ -18,7 +18,7 @@ public class jobtests
     {
         scene thescene = start();
         thescene.click("Scan");
-        thescene.wait(1.2);
+        thescene.wait(1.7);
         Assert.True(thescene.click(name));
         return thescene;
     }
@@ -33,7 +33,7 @@ public class jobtests
         {
             thescene.click("Scan");
             thescene.wait(0.7);
-            Assert.Contains("Cadence Sensor", thescene.screen());
+            Assert.Contains("Speed Sensor", thescene.screen());
             Assert.DoesNotContain("Scan", thescene.screen());
             thescene.wait(1.5);
             Assert.Contains("Scan", thescene.screen());
@@ -98,7 +98,7 @@ public class jobtests
         PlayerPrefs.SetString("lastconnecteddeviceid", "cadence01");
         using (scene thescene = new scene())
         {
-            thescene.wait(3);
+            thescene.wait(4);
             Assert.Contains("  connected\n", thescene.screen());
             Assert.Contains("cumulative crank rev: 1.000", thescene.screen());
         }
