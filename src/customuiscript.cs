@@ -80,30 +80,27 @@ public class customuiscript : MonoBehaviour
             rotationpersecond = 0f;
         }
 
-        if (true)
+        // Deltas are taken against the previous frame's readings, so a change in either value
+        // is seen once. The first frame compares against zero.
+        deltaval = pluginscript.cumulative_crank_revs - lastval;
+        lastval = pluginscript.cumulative_crank_revs;
+        deltavaltime = pluginscript.last_crank_event_time - lastvaltime;
+        lastvaltime = pluginscript.last_crank_event_time;
+        // Frames with no new crank event (time unchanged) or no new revolutions keep the
+        // decaying value. This also skips a backward jump, e.g. when either counter wraps or
+        // resets.
+        if (deltavaltime < 0.1f || deltaval < 0.1f)
         {
-            // Deltas are taken against the previous frame's readings, so a change in either value
-            // is seen once. The first frame compares against zero.
-            deltaval = pluginscript.cumulative_crank_revs - lastval;
-            lastval = pluginscript.cumulative_crank_revs;
-            deltavaltime = pluginscript.last_crank_event_time - lastvaltime;
-            lastvaltime = pluginscript.last_crank_event_time;
-            // Frames with no new crank event (time unchanged) or no new revolutions keep the
-            // decaying value. This also skips a backward jump, e.g. when either counter wraps or
-            // resets.
-            if (deltavaltime < 0.1f || deltaval < 0.1f)
-            {
-                return;
-            }
-            // The event time is treated as milliseconds. For example, 2 revolutions over 1500 ms
-            // give 2/1500*1000 = 1.333 revolutions per second.
-            float deltaperms = deltaval / deltavaltime;
-            rotationpersecond = deltaperms * 1000f;
-            // A fresh reading holds the value for 1 second before decay starts. After that it
-            // drops by decayspeed (0.5) per second and is clamped at 0.
-            if (rotationpersecond > 0.1f) {   
-                timerstartresistance = 1f;
-            }
+            return;
+        }
+        // The event time is treated as milliseconds. For example, 2 revolutions over 1500 ms
+        // give 2/1500*1000 = 1.333 revolutions per second.
+        float deltaperms = deltaval / deltavaltime;
+        rotationpersecond = deltaperms * 1000f;
+        // A fresh reading holds the value for 1 second before decay starts. After that it
+        // drops by decayspeed (0.5) per second and is clamped at 0.
+        if (rotationpersecond > 0.1f) {   
+            timerstartresistance = 1f;
         }
     }
 
