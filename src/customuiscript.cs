@@ -261,12 +261,12 @@ public class customuiscript : MonoBehaviour
     /// </summary>
     private void updatedeviceslist()
     {
-        Dictionary<string, Dictionary<string, string>> test1 = pluginscript.getcurrentlyscanneddevices();
+        Dictionary<string, Dictionary<string, string>> currentdevices = pluginscript.getcurrentlyscanneddevices();
         bool isalreadyshown = false;
 
-        for (int i1 = 0; i1 < test1.Count; i1++)
+        for (int i1 = 0; i1 < currentdevices.Count; i1++)
         {
-            KeyValuePair<string, Dictionary<string, string>> theelement = test1.ElementAt(i1);
+            KeyValuePair<string, Dictionary<string, string>> theelement = currentdevices.ElementAt(i1);
 
             if (theelement.Value["name"] != "" && lastselectedactualdevicenameafterfirstval != "" && pluginscript.getissubscribed() && theelement.Value["name"] == lastselectedactualdevicenameafterfirstval && theelement.Key == PlayerPrefs.GetString("lastconnecteddeviceid")) {
                 isalreadyshown = true;
@@ -275,18 +275,16 @@ public class customuiscript : MonoBehaviour
         }
         if (!isalreadyshown && lastselectedactualdevicenameafterfirstval != "" && pluginscript.getissubscribed())
         {
-            Dictionary<string, Dictionary<string, string>> t1 = test1;
-            string t2 = PlayerPrefs.GetString("lastconnecteddeviceid");
-            Dictionary<string, string> t3 = new Dictionary<string, string>();
-            t3.Add("name", lastselectedactualdevicenameafterfirstval);
-            t3.Add("isConnectable", "True");
-            t1[t2] = t3;
+            Dictionary<string, string> connecteddevice = new Dictionary<string, string>();
+            connecteddevice.Add("name", lastselectedactualdevicenameafterfirstval);
+            connecteddevice.Add("isConnectable", "True");
+            currentdevices[PlayerPrefs.GetString("lastconnecteddeviceid")] = connecteddevice;
         }
 
         int validdevicecount = 0;
-        for (int i1 = 0; i1 < test1.Count; i1++)
+        for (int i1 = 0; i1 < currentdevices.Count; i1++)
         {
-            KeyValuePair<string, Dictionary<string, string>> theelement = test1.ElementAt(i1);
+            KeyValuePair<string, Dictionary<string, string>> theelement = currentdevices.ElementAt(i1);
 
             if (theelement.Value["name"] != "")
             {
@@ -308,11 +306,11 @@ public class customuiscript : MonoBehaviour
             Destroy(devicelistparent.transform.GetChild(i1).gameObject);
         }
 
-        for (int i1 = 0; i1 < test1.Count; i1++)
+        for (int i1 = 0; i1 < currentdevices.Count; i1++)
         {
             // thedevice is declared inside the loop, so each button's listener captures its own
             // device.
-            KeyValuePair<string, Dictionary<string, string>> thedevice = test1.ElementAt(i1);
+            KeyValuePair<string, Dictionary<string, string>> thedevice = currentdevices.ElementAt(i1);
 
             if (thedevice.Value["name"] != "")
             {
