@@ -111,18 +111,18 @@ public class customuiscript : MonoBehaviour
 
         // The previous connected state is captured before the overwrite, so the sound plays once,
         // on the true-to-false edge only.
-        bool tempb = connectedtext.activeSelf;
+        bool wasconnected = connectedtext.activeSelf;
         connectedtext.SetActive(pluginscript.getissubscribed());
-        if (!connectedtext.activeSelf && tempb)
+        if (!connectedtext.activeSelf && wasconnected)
         {
             disconnectedsound.Play();
         }
 
-        int temp = pluginscript.getlastreceivedbytescount();
+        int receivedbytescount = pluginscript.getlastreceivedbytescount();
         // -1 and 5 pass as normal. Any other byte count shows the switch-mode text. It also runs
         // the first-value handler once, on the frame the text appears, so the device is still
         // remembered.
-        if (temp != -1 && temp != 5)
+        if (receivedbytescount != -1 && receivedbytescount != 5)
         {
             if(!pleaseswitchsensormodetext.activeSelf) {
                 onfirstvalretrieved();
