@@ -211,8 +211,8 @@ public class customuiscript : MonoBehaviour
 
     private void updatesensorlistinteractablestate()
     {
-        int pds = devicelistparent.transform.childCount;
-        for (int i1 = 0; i1 < pds; i1++) {
+        int buttoncount = devicelistparent.transform.childCount;
+        for (int i1 = 0; i1 < buttoncount; i1++) {
 
             // Each button is expected to carry its label Text on child 0, as set when the list is
             // built.
