@@ -330,7 +330,7 @@ public class customuiscript : MonoBehaviour
         }
     }
 
-    private void selectdevice(string devicenametoconnect, string theactualdevicename)
+    private void selectdevice(string deviceidtoconnect, string theactualdevicename)
     {
         // A hidden scan button means a scan is running. That scan is toggled off before selecting
         // a device.
@@ -340,9 +340,9 @@ public class customuiscript : MonoBehaviour
         }
 
         autoconnecting = true;
-        lastselecteddeviceid = devicenametoconnect;
+        lastselecteddeviceid = deviceidtoconnect;
         lastselectedactualdevicename = theactualdevicename;
-        pluginscript.SelectDevice(devicenametoconnect);
+        pluginscript.SelectDevice(deviceidtoconnect);
     }
 
     /// <summary>
